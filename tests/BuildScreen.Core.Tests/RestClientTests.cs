@@ -55,6 +55,7 @@ namespace BuildScreen.Core.Tests
             using (var client = new RestClient(this.Settings()))
             {
                 Assert.Equal("105", client.BuildByTypeId("Core_Build").Id);
+                Assert.Null(client.BuildByTypeId("Web_Nightly"));
                 Assert.Throws<RestClientLoadDocumentException>(() => client.BuildByTypeId("Unknown"));
             }
         }
@@ -69,6 +70,8 @@ namespace BuildScreen.Core.Tests
             {
                 Assert.Equal(3, client.Builds().Count);
             }
+            settings.IgnoreInvalidCertificate = false;
+            Assert.Throws<RestClientConnectionException>(() => new RestClient(settings));
         }
     }
 }

@@ -45,14 +45,19 @@ namespace BuildScreen.Core.TeamCity
             var allTypeIds = GetAllTypeIds();
             foreach (var id in allTypeIds)
             {
-                builds.Add(this.GetBuildByBuildId(this.GetLastBuildIdByTypeId(id)));
+                var buildId = this.GetLastBuildIdByTypeId(id);
+                if (buildId != null)
+                {
+                    builds.Add(this.GetBuildByBuildId(buildId));
+                }
             }
             return new ReadOnlyCollection<Build>(builds);
         }
 
         public Build BuildByTypeId(string typeId)
         {
-            return this.GetBuildByBuildId(this.GetLastBuildIdByTypeId(typeId));
+            var buildId = this.GetLastBuildIdByTypeId(typeId);
+            return buildId == null ? null : this.GetBuildByBuildId(buildId);
         }
 
         private IEnumerable<string> GetAllTypeIds()
@@ -79,7 +84,7 @@ namespace BuildScreen.Core.TeamCity
                 select xml;
             var attribute = idAttribute.FirstOrDefault();
 
-            return attribute.Value;
+            return attribute == null ? null : attribute.Value;
         }
 
         private Build GetBuildByBuildId(string buildId)
@@ -125,7 +130,7 @@ namespace BuildScreen.Core.TeamCity
             req.Method = "GET";
             if (this._configuration.IgnoreInvalidCertificate)
             {
-                IgnoreInvalidCertificate();
+                req.ServerCertificateValidationCallback = IgnoreCertificate;
             }
             return req;
         }
