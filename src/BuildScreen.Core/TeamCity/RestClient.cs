@@ -45,10 +45,10 @@ namespace BuildScreen.Core.TeamCity
             var allTypeIds = GetAllTypeIds();
             foreach (var id in allTypeIds)
             {
-                var buildId = this.GetLastBuildIdByTypeId(id);
-                if (buildId != null)
+                var build = this.BuildByTypeId(id);
+                if (build != null)
                 {
-                    builds.Add(this.GetBuildByBuildId(buildId));
+                    builds.Add(build);
                 }
             }
             return new ReadOnlyCollection<Build>(builds);
